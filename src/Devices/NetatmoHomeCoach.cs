@@ -55,7 +55,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Hydrate from a station payload. Observe-only - there is no command path here.
         /// </summary>
-        public void apply(JObject d, string unused)
+        public void apply(JObject d, string unused = null)
         {
             onConsole?.Invoke("Clickboard " + Name + " apply");
             // The station name is preferred over the generic name, and an empty result keeps the

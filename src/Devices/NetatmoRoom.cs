@@ -156,7 +156,7 @@ namespace SOLNOTEC.Devices
         /// Honours the post-write hold so a poll landing just after a command does not
         /// yank the display back to the stale achieved setpoint.
         /// </summary>
-        public void apply(JObject home, JObject room, JObject state, List<JObject> modules)
+        public void apply(JObject home, JObject room, JObject state, List<JObject> modules = null)
         {
             onConsole?.Invoke("NetatmoRoom " + Name + " apply");
             lock (stateLock)
@@ -226,9 +226,9 @@ namespace SOLNOTEC.Devices
         private void runCommand(Action body)
         {
             onConsole?.Invoke("NetatmoRoom " + Name + " POST homesdata + thermstate");
-            // The body is passed with this room to the owner's akw; with no owner, nothing is
-            // sent.
-            owner?.akw(this, body);
+            // The body is queued with this room through the owner's queueRequest; with no owner,
+            // nothing is sent.
+            owner?.queueRequest(this, body);
         }
 
         private void sendRoomMode(string mode, double? setpoint)
@@ -237,10 +237,10 @@ namespace SOLNOTEC.Devices
             // Parameters form a flat list of alternating keys and values.
             List<string> p = new List<string> { "home_id", homeId, "room_id", roomId, "mode", mode };
             if (setpoint.HasValue)
-                p.AddRange(new string[] { "endtime", setpoint.Value.ToString("0", CultureInfo.InvariantCulture) });
+                p.AddRange(new string[] { "temp", setpoint.Value.ToString("0.0", CultureInfo.InvariantCulture) });
             // When there is no owner or the request reports failure, the displayed state stays as
             // it was.
-            if (owner == null || !owner.akw("setroomthermpoint", p.ToArray())) return;
+            if (owner == null || !owner.sendCommand("setroomthermpoint", p.ToArray())) return;
             lock (stateLock)
             {
                 // On success, the expected state is shown and then held; boost sends no set point,
@@ -253,7 +253,7 @@ namespace SOLNOTEC.Devices
         private void sendHomeMode(string mode)
         {
             onConsole?.Invoke("NetatmoRoom " + Name + " command " + mode);
-            if (owner == null || !owner.akw("setthermmode", new string[] { "home_id", homeId, "mode", mode })) return;
+            if (owner == null || !owner.sendCommand("setthermmode", new string[] { "home_id", homeId, "mode", mode })) return;
             lock (stateLock)
             {
                 holdUntil = DateTime.UtcNow.AddSeconds(60);

@@ -1118,7 +1118,7 @@ namespace SOLNOTEC.Devices
             // rate-limit hold with polling.
             onConsole?.Invoke($"SOLNOTECNetatmo > sendCommand | endpoint = {endpoint} | pairs: {string.Join(",", pairs)}");
 
-            var result = apiGet(endpoint, SOLNOTECHttp.form(pairs), out var outcome, out var code);
+            var result = apiGet("api/" + endpoint, SOLNOTECHttp.form(pairs), out var outcome, out var code);
             if (result != null)
                 return true;
 
