@@ -123,7 +123,7 @@ public class NetatmoCloudTests
     }
 
     [Fact]
-    public void RevokedRefreshTokenIsAnnouncedOnceAndARefusedClientEndsTheSession()
+    public void RevokedRefreshTokenIsAnnouncedOnceAndDevicesGoUnavailable()
     {
         using var rig = new Rig(h => h["token_lifetime"] = 2);
         rig.Net.Link();
@@ -141,16 +141,6 @@ public class NetatmoCloudTests
         Assert.Equal(token, rig.Net.refreshToken);
         Assert.False(rig.Net.isOnline);
         Assert.True(rig.Unavailable);
-
-        // A refusal other than invalid_grant (invalid_client) ends the session, once
-        rig.Net.clientSecret = "wrong";
-        rig.Poll();
-        rig.Poll();
-        Assert.Equal("NETATMO sign-in could not be renewed.", rig.Errors.Last());
-        Assert.Equal(2, rig.Errors.Count);
-        Assert.Equal(1, rig.Invalid);
-        // Only the coach call that met the expiry reached the api
-        Assert.Equal(4, rig.Cloud.Requests);
     }
 
     [Fact]

@@ -157,7 +157,9 @@ namespace NetatmoCloud
         private (int, JObject) Token(NameValueCollection p)
         {
             if (p["client_id"] != (string)_state["client_id"] || p["client_secret"] != (string)_state["client_secret"])
-                return (400, new JObject { ["error"] = "invalid_client" });
+                return (401, new JObject { ["error"] = "invalid_client" }); // failed client authentication
+            if (string.IsNullOrEmpty(p["refresh_token"]))
+                return (400, new JObject { ["error"] = "invalid_request" }); // a required parameter is missing
             if (p["grant_type"] != "refresh_token" || _refreshToken == null || p["refresh_token"] != _refreshToken)
                 return (400, new JObject { ["error"] = "invalid_grant" });
             int life = (int?)_state["token_lifetime"] ?? 10800;
