@@ -4,6 +4,7 @@
  * step, prints any invalid options and the paired devices as the panel shows them, and sends typed
  * commands to the paired devices as the panel would.
  * Usage: Example ApiClientId ApiClientSecret SavedRefreshToken [--debug]
+ *        Example sdk (the SDK library pieces, see SdkDemo)
  */
 using System;
 using System.Collections.Generic;
@@ -20,9 +21,13 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
+        if (args.Length == 1 && args[0] == "sdk")
+        {
+            return SdkDemo.Run();
+        }
         if (args.Length < 3)
         {
-            Console.WriteLine("Usage: Example ApiClientId ApiClientSecret SavedRefreshToken [--debug]");
+            Console.WriteLine("Usage: Example ApiClientId ApiClientSecret SavedRefreshToken [--debug] | Example sdk");
             return 2;
         }
         var platform = new SOLNOTEC.SDK.Netatmo.Platform.Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());

@@ -29,6 +29,25 @@ namespace SOLNOTEC.SDK.Platform
         public Action<CPLLCSDKPairedAppliance> onApplied;
 
         /// <summary>
+        /// Constructor: what the panel offers is deduced from the appliance's name.
+        /// </summary>
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, BaseClass.SOLNOTECApplianceDevice appliance, bool testing = false)
+            : base(owner, appliance.ID)
+        {
+            base.Device = appliance;
+            Driver = appliance;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => Device?.Dispose();
+            _module = "CPLLCSDKPairedAppliance";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            DeduceDefinitions(appliance.Name, out string translationId, out string displayName);
+            Device = new CPLLCSDKDeviceAppliance(Base, Driver, translationId, displayName);
+            useApply(ApplyConfigurationItems);
+        }
+
+        /// <summary>
         /// To string
         /// </summary>
         /// <returns></returns>

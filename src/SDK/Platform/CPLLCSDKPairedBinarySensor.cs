@@ -48,6 +48,25 @@ namespace SOLNOTEC.SDK.Platform
         public SOLNOTECRelayDevice Sensor { get => Driver; }
 
         /// <summary>
+        /// Constructor
+        /// </summary>
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice relay, bool testing = false)
+            : base(owner, relay.ID)
+        {
+            base.Device = relay;
+            Driver = relay;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => Device?.Dispose();
+            _module = "CPLLCSDKPairedBinarySensor";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = SOLNOTEC.SDK.Definitions.DeviceUxCategory.Sensor;
+            Device = new Device.CPLLCSDKDeviceRelay(Base, Driver);
+            useApply(ApplyConfigurationItems);
+        }
+
+        /// <summary>
         /// To string
         /// </summary>
         /// <returns></returns>

@@ -58,6 +58,29 @@ namespace SOLNOTEC.SDK.Platform
         }
 
         /// <summary>
+        /// Constructor: a list named item of at most number items; coverType and textClose default
+        /// to item.
+        /// </summary>
+        public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, string item, string coverType, string textClose, int number, bool testing)
+            : base(owner, device.ID)
+        {
+            base.Device = device;
+            Driver = device;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => Device?.Dispose();
+            _module = "CPLLCSDKPairedButtonList";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Sensor;
+            Settings.ui = item;
+            Settings.coverType = coverType ?? item;
+            Settings.textClose = textClose ?? Settings.coverType;
+            Device = new Device.CPLLCSDKDeviceButtonList(Base, Driver, item, number);
+            useApply(ApplyConfigurationItems);
+        }
+
+        /// <summary>
         /// To string
         /// </summary>
         /// <returns></returns>

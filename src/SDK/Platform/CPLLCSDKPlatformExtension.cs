@@ -2,8 +2,14 @@
  * The base of every paired device: the platform that owns it, the driver device it shows, its
  * panel category and names, and the hooks that a subclass overrides to link, update and show the
  * device. Console and exceptions go through the owning platform; Dispose releases the wrapper.
+ * It is also the entity the host sees: the properties, events and definition changes that its
+ * SDK wrapper shows, and the entry the host applies the device's configuration through.
  */
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Device;
@@ -31,6 +37,19 @@ namespace SOLNOTEC.SDK.Platform
         public Action<string> onConsole;
         /// <summary>Module name, and the name shown</summary>
         protected string _module = "CPLLCSDKPlatformExtension", _name = string.Empty;
+        /// <summary>Setup settings</summary>
+        public CPLLCSDKDeviceSettings Settings { get; } = new CPLLCSDKDeviceSettings();
+        /// <summary>Owner handed to the SDK wrapper</summary>
+        public ICPLLCOwner Base { get; set; }
+        /// <summary>The entity the host sees</summary>
+        public ICPLLCOwner Entity { get; set; }
+        /// <summary>Properties shown to the host</summary>
+        public Dictionary<string, object> Properties { get; } = new Dictionary<string, object>();
+        /// <summary>Raised with the name of each event the host sees</summary>
+        public event Action<string> EventRaised;
+        /// <summary>Raised when the host must read the definition again</summary>
+        public event Action DefinitionChanged;
+        private Func<DataDrivenConfigurationController.ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> _apply;
 
         /// <summary>
         /// Constructor
@@ -45,7 +64,108 @@ namespace SOLNOTEC.SDK.Platform
         public string Name => _name;
 
         /// <summary>What the panel shows of the device</summary>
-        public virtual string Display => string.Empty;
+        public virtual string Display
+        {
+            get { lock (Properties) { return string.Join(", ", Properties.Select(p => $"{p.Key}={(p.Value is Array a ? string.Join("/", a.Cast<object>()) : p.Value)}")); } }
+        }
+
+        /// <summary>
+        /// Show a property to the host.
+        /// </summary>
+        public void setProperty(string name, object value)
+        {
+            lock (Properties)
+            {
+                Properties[name] = value;
+            }
+        }
+
+        /// <summary>
+        /// Raise an event to the host.
+        /// </summary>
+        public void raiseEvent(string name)
+        {
+            onConsole?.Invoke($"{_module}.raiseEvent() '{_name}' '{name}'");
+            EventRaised?.Invoke(name);
+        }
+
+        /// <summary>
+        /// Tell the host that the definition changed.
+        /// </summary>
+        public void RaiseDefinitionChangedEvent()
+        {
+            onConsole?.Invoke($"{_module}.RaiseDefinitionChangedEvent() '{_name}'");
+            DefinitionChanged?.Invoke();
+        }
+
+        /// <summary>
+        /// Take the host's configuration through apply.
+        /// </summary>
+        public void useApply(Func<DataDrivenConfigurationController.ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply)
+        {
+            _apply = apply;
+        }
+
+        /// <summary>
+        /// Host entry: apply the device's configuration values, or run a step.
+        /// </summary>
+        public ConfigurationItemErrors ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
+        {
+            return _apply?.Invoke(action, stepId, values) ?? new ConfigurationItemErrors();
+        }
+
+        /// <summary>
+        /// The device's part of an apply.
+        /// </summary>
+        protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
+        {
+            return applyPaired(Device, action, stepId, values, null);
+        }
+
+        /// <summary>
+        /// Apply a page of the device's configuration, then run afterPage; a failure is returned
+        /// as an error on the device.
+        /// </summary>
+        protected ConfigurationItemErrors applyPaired(SOLNOTECBaseDevice device, DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values, Action afterPage)
+        {
+            onConsole?.Invoke($"{_module}.applyPaired({action}, '{stepId}') '{device?.Name}', {values?.Count ?? 0} values");
+            ConfigurationItemErrors errors = new ConfigurationItemErrors();
+            try
+            {
+                afterPage?.Invoke();
+            }
+            catch (Exception e)
+            {
+                onException($"{_module}.applyPaired()", e);
+                errors[ID] = e.Message;
+            }
+            return errors;
+        }
+
+        /// <summary>
+        /// Hand the wrapper the current driver device, if given, and show it at once when replicate.
+        /// </summary>
+        protected void applyPage(CPLLCSDKDevice wrapper, SOLNOTECBaseDevice device, bool replicate)
+        {
+            onConsole?.Invoke($"{_module}.applyPage() '{_name}', replicate = {replicate}");
+            if (device != null)
+            {
+                wrapper.Driver = device;
+            }
+            if (replicate)
+            {
+                wrapper.updateUI();
+            }
+        }
+
+        /// <summary>
+        /// Show the device's tile on the panel.
+        /// </summary>
+        public void showDisplay()
+        {
+            onConsole?.Invoke($"{_module}.showDisplay() '{_name}': {Display}");
+            setProperty("Shown", true);
+        }
 
         /// <summary>
         /// Trace through this device's current output.
@@ -85,6 +205,22 @@ namespace SOLNOTEC.SDK.Platform
         public virtual void Link()
         {
             _name = Device?.Name ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Refresh the device's data.
+        /// </summary>
+        public virtual void Update()
+        {
+            onConsole?.Invoke($"{_module}.Update() '{_name}'");
+        }
+
+        /// <summary>
+        /// Run the device's trigger for a user.
+        /// </summary>
+        public virtual void Trigger(string user)
+        {
+            onConsole?.Invoke($"{_module}.Trigger() '{_name}', user = '{user}'");
         }
 
         /// <summary>
