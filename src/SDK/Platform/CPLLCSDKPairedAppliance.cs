@@ -34,14 +34,8 @@ namespace SOLNOTEC.SDK.Platform
         public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, BaseClass.SOLNOTECApplianceDevice appliance, bool testing = false)
             : base(owner, appliance.ID)
         {
-            base.Device = appliance;
+            establishPaired(appliance, "CPLLCSDKPairedAppliance", testing, () => Device?.Dispose());
             Driver = appliance;
-            Base = this;
-            Entity = this;
-            disposeWrapper = () => Device?.Dispose();
-            _module = "CPLLCSDKPairedAppliance";
-            isTesting = testing;
-            Settings.isTesting = testing;
             DeduceDefinitions(appliance.Name, out string translationId, out string displayName);
             Device = new CPLLCSDKDeviceAppliance(Base, Driver, translationId, displayName);
             useApply(ApplyConfigurationItems);

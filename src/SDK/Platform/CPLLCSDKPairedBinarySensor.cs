@@ -53,14 +53,8 @@ namespace SOLNOTEC.SDK.Platform
         public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice relay, bool testing = false)
             : base(owner, relay.ID)
         {
-            base.Device = relay;
+            establishPaired(relay, "CPLLCSDKPairedBinarySensor", testing, () => Device?.Dispose());
             Driver = relay;
-            Base = this;
-            Entity = this;
-            disposeWrapper = () => Device?.Dispose();
-            _module = "CPLLCSDKPairedBinarySensor";
-            isTesting = testing;
-            Settings.isTesting = testing;
             UxCategory = SOLNOTEC.SDK.Definitions.DeviceUxCategory.Sensor;
             Device = new Device.CPLLCSDKDeviceRelay(Base, Driver);
             useApply(ApplyConfigurationItems);

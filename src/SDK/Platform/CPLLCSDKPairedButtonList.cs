@@ -64,14 +64,8 @@ namespace SOLNOTEC.SDK.Platform
         public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, string item, string coverType, string textClose, int number, bool testing)
             : base(owner, device.ID)
         {
-            base.Device = device;
+            establishPaired(device, "CPLLCSDKPairedButtonList", testing, () => Device?.Dispose());
             Driver = device;
-            Base = this;
-            Entity = this;
-            disposeWrapper = () => Device?.Dispose();
-            _module = "CPLLCSDKPairedButtonList";
-            isTesting = testing;
-            Settings.isTesting = testing;
             UxCategory = DeviceUxCategory.Sensor;
             Settings.ui = item;
             Settings.coverType = coverType ?? item;

@@ -60,6 +60,21 @@ namespace SOLNOTEC.SDK.Platform
             ID = id;
         }
 
+        /// <summary>
+        /// Set up a paired device that is its own owner and entity, with its module name, testing
+        /// flag and how its wrapper is released.
+        /// </summary>
+        protected void establishPaired(SOLNOTECBaseDevice device, string module, bool testing, Action dispose)
+        {
+            Device = device;
+            Base = this;
+            Entity = this;
+            disposeWrapper = dispose;
+            _module = module;
+            isTesting = testing;
+            Settings.isTesting = testing;
+        }
+
         /// <summary>The name shown</summary>
         public string Name => _name;
 
