@@ -12,14 +12,11 @@ namespace SOLNOTEC.Support
     /// </summary>
     public class FillIns
     {
-        private readonly string _name;
-
         /// <summary>
-        /// Parameters of the named driver in the given assembly.
+        /// Parameters of the named driver in the given assembly; the environment serves them all.
         /// </summary>
         public FillIns(Assembly assembly, string name)
         {
-            _name = name ?? assembly?.GetName().Name ?? string.Empty;
         }
 
         /// <summary>

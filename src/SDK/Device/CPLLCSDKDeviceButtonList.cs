@@ -93,8 +93,7 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke($"CPLLCSDKDeviceButtonList.updateUI() '{Driver.Name}'");
             base.updateUI();
-            string[] names = _list.names();
-            entity().setProperty("Levels", names.Select((n, i) => _list.level(i)).ToArray());
+            entity().setProperty("Levels", _list.names().Select((n, i) => _list.level(i)).ToArray());
         }
 
         /// <summary>

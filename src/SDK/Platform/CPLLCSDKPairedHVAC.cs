@@ -3,6 +3,7 @@
  * the device's mode, smart mode, set point, temperature, humidity and availability into what the
  * panel shows; the panel's mode, smart mode, set point and sync commands go to the device.
  */
+using System.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Definitions;
 
@@ -55,10 +56,10 @@ namespace SOLNOTEC.SDK.Platform
         public override string Display =>
             $"{Mode}, {SmartMode}, set {SetPoint}, {Temperature} °, {Humidity} %{(Available ? string.Empty : ", unavailable")}";
 
-        /// <summary>The modes and smart modes the panel offers</summary>
-        public string[] Modes => new System.Collections.Generic.List<string>(Driver.modes.Keys).ToArray();
+        /// <summary>The modes the panel offers</summary>
+        public string[] Modes => Driver.modes.Keys.ToArray();
         /// <summary>The smart modes the panel offers</summary>
-        public string[] SmartModes => new System.Collections.Generic.List<string>(Driver.smartModes.Keys).ToArray();
+        public string[] SmartModes => Driver.smartModes.Keys.ToArray();
 
         /// <summary>
         /// Update the underlying device
