@@ -50,6 +50,14 @@ internal static class Program
         {
             Console.WriteLine("The link step did not end within 30 seconds.");
         }
+        else if (errors.Count == 0)
+        {
+            // Errors the driver reported during the link
+            lock (platform.InvalidOptions)
+            {
+                show(platform.InvalidOptions);
+            }
+        }
         list(platform);
         Console.WriteLine("Commands: list | mode N MODE | smart N NAME | setpoint N TEMP | sync N | quit");
         string line;
@@ -93,7 +101,7 @@ internal static class Program
     /// <summary>
     /// Print the invalid options, as the host shows them.
     /// </summary>
-    private static void show(ConfigurationItemErrors errors)
+    private static void show(Dictionary<string, string> errors)
     {
         foreach (KeyValuePair<string, string> error in errors)
         {

@@ -24,7 +24,7 @@ public class NetatmoCloudTests
         public readonly SOLNOTECNetatmo Net;
         public readonly ConcurrentQueue<string> Errors = new ConcurrentQueue<string>(), Tokens = new ConcurrentQueue<string>();
         public readonly ConcurrentQueue<string> Added = new ConcurrentQueue<string>(), Updated = new ConcurrentQueue<string>();
-        public int Invalid, Starts;
+        public int Invalid, Starts, TokenRefusals;
 
         public Rig(Action<JObject> edit = null)
         {
@@ -37,10 +37,15 @@ public class NetatmoCloudTests
                 apiUrl = Cloud.Url, clientId = "demo-client", clientSecret = "demo-secret", refreshToken = "demo-refresh-1",
                 readEnergy = true, readHomeCoaches = true, pollingSeconds = SOLNOTECNetatmo.cMinimum,
                 onError = Errors.Enqueue, onRefreshToken = Tokens.Enqueue,
-                onInvalidToken = () => Interlocked.Increment(ref Invalid),
+                // Platform.apiInvalidToken clears the rejected token on the client
+                onInvalidToken = () => { Interlocked.Increment(ref Invalid); Net.refreshToken = string.Empty; },
                 onAdd = d => Added.Enqueue(d.ID), onUpdate = d => Updated.Enqueue(d.ID),
-                // pollCycle traces its start while holding syncPoll
-                onConsole = s => { if (s == "SOLNOTECNetatmo > pollCycle") Interlocked.Increment(ref Starts); },
+                // pollCycle traces its start while holding syncPoll; refreshAccess traces each refused token call
+                onConsole = s =>
+                {
+                    if (s == "SOLNOTECNetatmo > pollCycle") Interlocked.Increment(ref Starts);
+                    else if (s.StartsWith("SOLNOTECNetatmo > refreshAccess | HTTP")) Interlocked.Increment(ref TokenRefusals);
+                },
             };
         }
 
@@ -88,7 +93,7 @@ public class NetatmoCloudTests
         Assert.Equal(stations ? 4 : 3, rig.Cloud.Requests);
 
         var living = rig.Room("1001");
-        Assert.Equal(("Living room", "Home", 20.1, 48.0), (living.Name, living.Address, living.currentTemp, living.humidity));
+        Assert.Equal(("Living room", "NATherm1", "Home", 20.1, 48.0), (living.Name, living.Model, living.Address, living.currentTemp, living.humidity));
         Assert.Equal((19.5, "Heat", NetatmoRoom.cSchedule), (living.auto.value, living.acMode, living.currentSmart));
         Assert.Equal(("Bedroom", "NRV", 17.6), (rig.Room("1002").Name, rig.Room("1002").Model, rig.Room("1002").currentTemp));
 
@@ -123,24 +128,25 @@ public class NetatmoCloudTests
     }
 
     [Fact]
-    public void RevokedRefreshTokenIsAnnouncedOnceAndDevicesGoUnavailable()
+    public void RevokedRefreshTokenEndsTheSessionOnce()
     {
         using var rig = new Rig(h => h["token_lifetime"] = 2);
         rig.Net.Link();
-        var token = rig.Net.refreshToken;
         // checkLogin presents the driver's refresh token and keeps nothing: the cloud rotates it,
         // so the driver's own token is now revoked
         Assert.True(rig.Net.checkLogin("demo-client", "demo-secret"));
 
         Thread.Sleep(2100);
         rig.Poll();
-        // Both reads tried a renewal and got invalid_grant; the message is given once. A revoked
-        // grant counts as a failed transport: the token is kept, onInvalidToken is not raised
-        Assert.Contains("refresh token has been revoked", rig.Errors.Single());
-        Assert.Equal(0, rig.Invalid);
-        Assert.Equal(token, rig.Net.refreshToken);
+        // The coach's renewal got invalid_grant: the message is given, the session ends once and
+        // the cleared token keeps the next read off the token endpoint
+        Assert.Contains("refresh token has been revoked", rig.Errors.First());
+        Assert.Equal((1, 1), (rig.Invalid, rig.TokenRefusals));
         Assert.False(rig.Net.isOnline);
         Assert.True(rig.Unavailable);
+
+        rig.Poll();
+        Assert.Equal((1, 1), (rig.Invalid, rig.TokenRefusals));
     }
 
     [Fact]

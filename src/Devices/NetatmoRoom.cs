@@ -172,9 +172,9 @@ namespace SOLNOTEC.Devices
                 // the home's module list.
                 List<string> types = moduleTypes(room, (home["modules"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>());
                 hasOff = types.Any(t => t == "NAPLUG" || t == "NATherm1");
-                // The order of checks is NAPLUG, then NRV, then NBS; a room matching none of
-                // these, including one with only an NATherm1, is labelled Radiator.
-                Model = types.Contains("NAPLUG") ? "NATherm1" : types.Contains("NRV") ? "NRV" : types.Contains("NBS") ? "NBS" : "Radiator";
+                // The order of checks is NATherm1, then NRV, then NBS; a room matching none of
+                // these is labelled Radiator.
+                Model = types.Contains("NATherm1") ? "NATherm1" : types.Contains("NRV") ? "NRV" : types.Contains("NBS") ? "NBS" : "Radiator";
 
                 bool? a = NetatmoJson.flag(state["reachable"]);
                 isAvailable = !a.HasValue || a.Value;

@@ -306,9 +306,9 @@ namespace SOLNOTEC.Devices
         //================================================================
         private bool? refreshAccess()
         {
-            // Returns true with a new token stored, false when the token is missing or the server
-            // refused for a reason other than Later, and null on no answer, revoked grant,
-            // disposal or exception.
+            // Returns true with a new token stored, false when the token is missing, revoked or the
+            // server refused for a reason other than Later, and null on no answer, disposal or
+            // exception.
             onConsole?.Invoke("SOLNOTECNetatmo > refreshAccess");
 
             // ensureAccessToken turns this false into endSignedOutSession, so an empty refresh
@@ -359,14 +359,13 @@ namespace SOLNOTEC.Devices
                     // A refused refresh token: invalid_grant in the body or HTTP 401
                     if (response.Contains("invalid_grant") || tokenHttp.Status == 401)
                     {
-                        // A revoked grant returns null, so ensureAccessToken reports it as a
-                        // transport failure, while this message appears once until a refresh
-                        // succeeds.
+                        // A revoked grant returns false, so ensureAccessToken ends the session,
+                        // while this message appears once until a refresh succeeds.
                         if (!invalidGrantAnnounced)
                             onError?.Invoke($"NETATMO returned status = {tokenHttp.Status}. The refresh token has been revoked. Paste a fresh XPL-SDK-NETATMOC-... token and Link.");
 
                         invalidGrantAnnounced = true;
-                        return null;
+                        return false;
                     }
 
                     // Only a Later outcome stays transient; any other refusal returns false, which
@@ -956,7 +955,7 @@ namespace SOLNOTEC.Devices
 
                 // The home id is URL-escaped because it goes into the query string.
                 var status = apiGet("api/homestatus?home_id=" + Uri.EscapeDataString(id), null, out var outcome, out var code);
-                if (scopeCall(status, outcome, code, "api/homesdata", cScopeEnergy))
+                if (scopeCall(status, outcome, code, "api/homestatus", cScopeEnergy))
                     return false;
 
                 // Per-home isolation: an unanswered homestatus must not look like
