@@ -360,8 +360,11 @@ namespace SOLNOTEC.SDK.Netatmo.Platform
                 {
                     _loginsInProgress--;
                 }
-                // onEnd runs on every apiEnd, whatever the count.
-                onEnd();
+                // Only the last login to finish ends the link.
+                if (_loginsInProgress == 0)
+                {
+                    onEnd();
+                }
             }
         }
 
