@@ -123,7 +123,7 @@ namespace SOLNOTEC.SDK.Netatmo.Platform
             // rotates.
             Config.addString("SavedRefreshToken", "Access Token", "Netatmo OAuth2 refresh access code", string.Empty, false, false);
             // ...misc...
-            Config.addPollingSeconds(300, 60, 3600, "How often to request temperature and humidity data");
+            Config.addPollingSeconds(SOLNOTECNetatmo.cDefault, SOLNOTECNetatmo.cMinimum, 3600, "How often to request temperature and humidity data");
             Config.addTempScale(true);
             // ...native sensors...
             Config.addNativeSensors();
@@ -150,14 +150,14 @@ namespace SOLNOTEC.SDK.Netatmo.Platform
             {
                 string key = loginKey();
                 // The polling interval is part of the link key, so changing it also relinks.
-                int islands = Config.getPollingSeconds();
+                int pollingSeconds = Config.getPollingSeconds();
                 // Example: polling 300 and key "abc|4" give link key "300|abc|4".
-                string linkKey = $"{islands}|{key}";
+                string linkKey = $"{pollingSeconds}|{key}";
                 // An empty key means login or configuration failed; a key equal to linkedKey means
                 // nothing changed, so no relink.
                 if (key != string.Empty && linkKey != linkedKey)
                 {
-                    linkInBackground(linkKey, () => linkApi(islands));
+                    linkInBackground(linkKey, () => linkApi(pollingSeconds));
                 }
             }
         }
@@ -216,21 +216,21 @@ namespace SOLNOTEC.SDK.Netatmo.Platform
                 {
                     return string.Empty;
                 }
-                SOLNOTECNetatmo api2 = getApi();
-                api2.clientId = clientId;
-                api2.clientSecret = clientSecret;
+                SOLNOTECNetatmo sharedApi = getApi();
+                sharedApi.clientId = clientId;
+                sharedApi.clientSecret = clientSecret;
                 if (useNewToken)
                 {
                     // Records the token as used, saves it as the current refresh token and bumps
                     // the generation so the link key changes.
                     storeKey("LoginKey", usedKey);
                     apiRefreshToken(freshToken);
-                    api2.refreshToken = freshToken;
+                    sharedApi.refreshToken = freshToken;
                     _apiGeneration++;
                 }
-                else if (api2.refreshToken == string.Empty)
+                else if (sharedApi.refreshToken == string.Empty)
                 {
-                    api2.refreshToken = savedToken();
+                    sharedApi.refreshToken = savedToken();
                 }
             }
             // Without any saved token a link cannot succeed, so the key is withheld.
@@ -305,10 +305,10 @@ namespace SOLNOTEC.SDK.Netatmo.Platform
         /// <summary>
         /// API linking delegate
         /// </summary>
-        /// <param name="islands"></param>
-        private void linkApi(int islands)
+        /// <param name="pollingSeconds"></param>
+        private void linkApi(int pollingSeconds)
         {
-            onConsole?.Invoke($"Platform.linkApi({islands})");
+            onConsole?.Invoke($"Platform.linkApi({pollingSeconds})");
             try
             {
                 // _api is read once into a local so a concurrent Dispose cannot null it between
@@ -319,7 +319,7 @@ namespace SOLNOTEC.SDK.Netatmo.Platform
                     return;
                 }
                 // The interval is set before Link so the first poll uses it.
-                api.pollingSeconds = islands;
+                api.pollingSeconds = pollingSeconds;
                 // The token may have been cleared by apiInvalidToken; it is refilled from the
                 // saved value.
                 if (api.refreshToken == string.Empty)
