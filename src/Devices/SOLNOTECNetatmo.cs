@@ -123,7 +123,7 @@ namespace SOLNOTEC.Devices
         public Action<string>? onRefreshToken;
 
         /// <summary>
-        /// Guards _devices, outageReported and reportedStations, which the poll thread writes and
+        /// Guards _devices, scopeAnnounced and reportedKinds, which the poll thread writes and
         /// panel or queue threads read.
         /// </summary>
         private readonly object syncDevices = new object();
@@ -146,12 +146,12 @@ namespace SOLNOTEC.Devices
         /// Endpoints whose missing scope has already been announced; Link clears it so each relink
         /// may announce again.
         /// </summary>
-        private readonly HashSet<string> outageReported = new HashSet<string>();
+        private readonly HashSet<string> scopeAnnounced = new HashSet<string>();
         /// <summary>
         /// Type names of device kinds whose endpoint answered in the current cycle; cleared at the
         /// start of each cycle and consulted by wasReported.
         /// </summary>
-        private readonly HashSet<string> reportedStations = new HashSet<string>();
+        private readonly HashSet<string> reportedKinds = new HashSet<string>();
         private string apiUrlLinked = string.Empty;
         /// <summary>
         /// Empty means no usable token; an expiry error, endSignedOutSession and SignOut all empty
@@ -170,7 +170,7 @@ namespace SOLNOTEC.Devices
         /// Time of the last homesdata fetch, which fills the _homes cache; MinValue, set by Link,
         /// makes the age check pass so the next cycle refetches.
         /// </summary>
-        private DateTime homes = DateTime.MinValue;
+        private DateTime homesFetchedAt = DateTime.MinValue;
         /// <summary>
         /// Lets only one poll cycle run at a time, whether it was started by Link or by the
         /// scheduler.
@@ -582,7 +582,7 @@ namespace SOLNOTEC.Devices
 
             lock (syncDevices)
             {
-                if (!outageReported.Add(endpoint))
+                if (!scopeAnnounced.Add(endpoint))
                     return;
             }
 
@@ -642,10 +642,10 @@ namespace SOLNOTEC.Devices
                     }
 
                     lock (syncDevices)
-                        outageReported.Clear();
+                        scopeAnnounced.Clear();
 
                     // Forces the next readHeating to refetch homesdata whatever its cache age.
-                    homes = DateTime.MinValue;
+                    homesFetchedAt = DateTime.MinValue;
 
                     if (string.IsNullOrEmpty(refreshToken))
                     {
@@ -715,7 +715,7 @@ namespace SOLNOTEC.Devices
                 return false;
 
             // Snapshot compared at the end to detect a SignOut during this cycle.
-            var signedOut = signOutTag;
+            var signOutTagAtStart = signOutTag;
 
             var startedRead  = false;
             var gotAnyRead   = false;
@@ -723,7 +723,7 @@ namespace SOLNOTEC.Devices
 
             // Cleared each cycle so only kinds answered this time can mark their devices missing.
             lock (syncDevices)
-                reportedStations.Clear();
+                reportedKinds.Clear();
 
             //-------------------------------------------------
             // Weather: stations
@@ -742,7 +742,7 @@ namespace SOLNOTEC.Devices
                 if (root != null)
                 {
                     gotAnyRead = true;
-                    lock (syncDevices) reportedStations.Add(nameof(NetatmoStation));
+                    lock (syncDevices) reportedKinds.Add(nameof(NetatmoStation));
 
                     // A body without a devices array yields no entries, yet the kind still counts
                     // as reported, so every cached station is then marked unavailable below.
@@ -764,7 +764,7 @@ namespace SOLNOTEC.Devices
                 if (root != null)
                 {
                     gotAnyRead = true;
-                    lock (syncDevices) reportedStations.Add(nameof(NetatmoHomeCoach));
+                    lock (syncDevices) reportedKinds.Add(nameof(NetatmoHomeCoach));
 
                     foreach (var entry in (NetatmoJson.obj(root["body"])?["devices"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
                         readDevice(NetatmoJson.text(entry["_id"]), seen, id => new NetatmoHomeCoach(id), coach => coach.apply(entry));
@@ -815,7 +815,7 @@ namespace SOLNOTEC.Devices
 
             // A SignOut during the cycle may have been undone by the availability flips above, so
             // devices are marked unavailable again.
-            if (signedOut != signOutTag)
+            if (signOutTagAtStart != signOutTag)
                 setDevicesAvailability(false);
 
             return true;
@@ -830,7 +830,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("SOLNOTECNetatmo > wasReported | device: " + device.ID);
 
             lock (syncDevices)
-                return reportedStations.Contains(device.GetType().Name);
+                return reportedKinds.Contains(device.GetType().Name);
         }
 
         // Classify a failed read; true aborts the polling cycle
@@ -923,7 +923,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("SOLNOTECNetatmo > readHeating");
 
-            if (_homes == null || (DateTime.UtcNow - homes > TimeSpan.FromSeconds(cHomesEvery)))
+            if (_homes == null || (DateTime.UtcNow - homesFetchedAt > TimeSpan.FromSeconds(cHomesEvery)))
             {
                 var home = apiGet("api/homesdata", null, out var outcome, out var code);
                 if (scopeCall(home, outcome, code, "api/homesdata", cScopeEnergy))
@@ -937,7 +937,7 @@ namespace SOLNOTEC.Devices
                 // A response without homes caches an empty array for an hour, which means no rooms
                 // are read during that time.
                 _homes = NetatmoJson.obj(home["body"])?["homes"] as JArray ?? new JArray();
-                homes  = DateTime.UtcNow;
+                homesFetchedAt = DateTime.UtcNow;
             }
 
             var schemeAnswered = true;
@@ -972,7 +972,6 @@ namespace SOLNOTEC.Devices
                 var statusHome  = NetatmoJson.obj(body?["home"]);
                 var statusRooms = statusHome?["rooms"] as JArray;
                 var payload     = statusRooms?.OfType<JObject>().ToList() ?? new List<JObject>();
-                var holder      = entry;
 
                 // The home's therm_mode entries are handed to each room in that home through
                 // adoptScheme.
@@ -990,7 +989,7 @@ namespace SOLNOTEC.Devices
                             rkey => new NetatmoRoom(rkey, id, rid),
                             target =>
                             {
-                                target.apply(holder, room, data);
+                                target.apply(entry, room, data);
                                 target.adoptScheme(roomModes);
                             });
                 }
@@ -1001,7 +1000,7 @@ namespace SOLNOTEC.Devices
             if (factAnswered)
             {
                 lock (syncDevices)
-                    reportedStations.Add(nameof(NetatmoRoom));
+                    reportedKinds.Add(nameof(NetatmoRoom));
             }
 
             if (!schemeAnswered)
