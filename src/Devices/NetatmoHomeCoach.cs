@@ -68,8 +68,8 @@ namespace SOLNOTEC.Devices
 
             // A missing or unparseable reachable flag counts as reachable; only an explicit false
             // marks the device unavailable.
-            bool? a = NetatmoJson.flag(d["reachable"]);
-            isAvailable = !a.HasValue || a.Value;
+            bool? reachable = NetatmoJson.flag(d["reachable"]);
+            isAvailable = !reachable.HasValue || reachable.Value;
 
             // Without a dashboard_data object, the readings and lastSeen keep their previous
             // values.

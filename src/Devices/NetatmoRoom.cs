@@ -176,8 +176,8 @@ namespace SOLNOTEC.Devices
                 // these is labelled Radiator.
                 Model = types.Contains("NATherm1") ? "NATherm1" : types.Contains("NRV") ? "NRV" : types.Contains("NBS") ? "NBS" : "Radiator";
 
-                bool? a = NetatmoJson.flag(state["reachable"]);
-                isAvailable = !a.HasValue || a.Value;
+                bool? reachable = NetatmoJson.flag(state["reachable"]);
+                isAvailable = !reachable.HasValue || reachable.Value;
 
                 // Measured temperature and humidity are applied before the hold check, so readings
                 // keep updating while a recent command's state is held.
@@ -245,8 +245,8 @@ namespace SOLNOTEC.Devices
             {
                 // On success, the expected state is shown and then held; boost sends no set point,
                 // so cMax is displayed for it.
-                holdUntil = DateTime.UtcNow.AddSeconds(60);
-                this.showState(mode, mode == "max" ? (double?)cMax : setpoint);
+                holdUntil = DateTime.UtcNow.AddSeconds(SOLNOTECNetatmo.cHoldSeconds);
+                this.showState(mode, mode == "max" ? cMax : setpoint);
             }
         }
 
@@ -256,7 +256,7 @@ namespace SOLNOTEC.Devices
             if (owner == null || !owner.sendCommand("setthermmode", new string[] { "home_id", homeId, "mode", mode })) return;
             lock (stateLock)
             {
-                holdUntil = DateTime.UtcNow.AddSeconds(60);
+                holdUntil = DateTime.UtcNow.AddSeconds(SOLNOTECNetatmo.cHoldSeconds);
                 // "schedule" is stored as "home", so turnOn and followSchedule see the same value
                 // as after a room-level schedule; a null set point keeps the displayed
                 // temperature.

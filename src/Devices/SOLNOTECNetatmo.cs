@@ -49,6 +49,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public const int cMinimum = 60;       // polling floor
         public const int cDefault = 300;      // default poll interval, in seconds
+        /// <summary>Seconds a room keeps the state a write showed before cloud data may replace it.</summary>
         public const int cHoldSeconds = 60;
         /// <summary>
         /// Timeout handed to the long-lived API and token clients; checkLogin links its own
